@@ -20,7 +20,7 @@ public sealed class QualityTelemetry
     /// handler sets UseProxy to false.
     /// </summary>
     private const string Endpoint = "https://telemetry.example/api/quality.php";
-    private const int CurrentBuild = 78;
+    internal const int CurrentBuild = 78;
     private static readonly object Sync = new();
     private readonly string _path;
     private readonly HttpClient _http;
@@ -104,12 +104,12 @@ public sealed class QualityTelemetry
     /// Fire-and-forget. Exceptions are swallowed on the background task, so callers never observe a
     /// failure.
     /// </summary>
-    public void Fire(string name, long? durationMs = null, string? networkType = null, string? routeMode = null, string? reason = null, IReadOnlyDictionary<string, string>? extra = null)
+    public void Fire(string name, long? durationMs = null, string? network = null, string? mode = null, string? error = null, IReadOnlyDictionary<string, string>? extra = null)
     {
         if (!IsEnabled) return;
         _ = Task.Run(async () =>
         {
-            try { await EventAsync(name, durationMs, networkType, routeMode, reason, extra); }
+            try { await EventAsync(name, durationMs, network, mode, error, extra); }
             catch { }
         });
     }

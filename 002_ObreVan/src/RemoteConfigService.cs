@@ -10,6 +10,8 @@ public sealed class RemoteConfigService
         "https://config.example/RemoteConfig.json"
     };
     private readonly HttpClient _http;
+    public RemoteConfigService() : this(new HttpClient { Timeout = TimeSpan.FromSeconds(8) }) { }
+    public RemoteConfigService(HttpClient http) => _http = http;
     public string OfficialUrl { get; private set; } = "";
     public string RenewUrl { get; private set; } = "";
     public string SupportUrl { get; private set; } = "";
