@@ -1,0 +1,47 @@
+using Xunit;
+using System.Text.Json;
+namespace ObreVan.Tests;
+/// <summary>These share files under AppPaths.Data, so they run one at a time.</summary>
+[Collection("AppData")]
+public sealed class AppDataTests
+{
+    private static string DataFile(string name) => Path.Combine(AppPaths.Data, name);
+    private static JsonElement Saved(string name) => JsonDocument.Parse(File.ReadAllText(DataFile(name))).RootElement;
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void CrashMarkedWhenEnabledIsClearedAtTheNextStart(bool enabled)
+    {
+        new QualityTelemetry().SetConsent(enabled);
+        new QualityTelemetry().MarkCrash("NullReferenceException");
+        Assert.Equal(enabled, Saved("quality.json").GetProperty("PendingCrash").GetBoolean());
+        // The marker is saved cleared before the send starts; the send itself is left to fail offline.
+        _ = new QualityTelemetry().StartupAsync();
+        Assert.False(Saved("quality.json").GetProperty("PendingCrash").GetBoolean());
+    }
+
+    [Theory]
+    [InlineData(1, false)]
+    [InlineData(2, true)]
+    public void SettingsBelowVersion2LoseMinimizeToTrayOnce(int version, bool tray)
+    {
+        AppPaths.Ensure();
+        File.WriteAllText(DataFile("settings.json"), $$"""{"SettingsVersion":{{version}},"MinimizeToTray":true,"Email":"a@b.c"}""");
+        var store = new SettingsStore();
+        store.Load();
+        Assert.Equal((tray, "a@b.c"), (store.Current.MinimizeToTray, store.Current.Email));
+        Assert.Equal((2, tray), (Saved("settings.json").GetProperty("SettingsVersion").GetInt32(), Saved("settings.json").GetProperty("MinimizeToTray").GetBoolean()));
+    }
+
+    [Fact]
+    public void CorruptSettingsGiveDefaultsWithoutSaving()
+    {
+        AppPaths.Ensure();
+        File.WriteAllText(DataFile("settings.json"), "{not json");
+        var store = new SettingsStore();
+        store.Load();
+        Assert.Equal(("", "smart", 0), (store.Current.Email, store.Current.RoutingMode, store.Current.SettingsVersion));
+        Assert.Equal("{not json", File.ReadAllText(DataFile("settings.json")));
+    }
+}
