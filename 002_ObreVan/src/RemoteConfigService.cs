@@ -9,6 +9,10 @@ public sealed class RemoteConfigService
         "https://config.example/client/config.json",
         "https://config.example/RemoteConfig.json"
     };
+    /// <summary>
+    /// DORNENO_CONFIG_URL, when set, replaces the config URLs, so a run can point at a local panel.
+    /// </summary>
+    private readonly string[] _configUrls = Environment.GetEnvironmentVariable("DORNENO_CONFIG_URL") is { Length: > 0 } local ? [local] : ConfigUrls;
     private readonly HttpClient _http;
     public RemoteConfigService() : this(new HttpClient { Timeout = TimeSpan.FromSeconds(8) }) { }
     public RemoteConfigService(HttpClient http) => _http = http;
@@ -22,7 +26,7 @@ public sealed class RemoteConfigService
     /// </summary>
     public async Task<string> GetApiBaseAsync()
     {
-        foreach (var url in ConfigUrls)
+        foreach (var url in _configUrls)
         {
         try
         {
