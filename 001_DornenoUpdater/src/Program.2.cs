@@ -125,9 +125,8 @@ internal static class Program
             if (proc.HasExited)
             {
                 try { proc.Dispose(); } catch { }
-                // The backup is restored and the old build relaunched before throwing, so the
-                // outer catch restores the same backup again; RestoreBackup tolerates being run
-                // twice.
+                // The backup is restored and the old build relaunched before throwing; clearing
+                // backupDir keeps the outer catch from wiping the folder under the running build.
                 RestoreBackup(appDir, backupDir);
                 Process.Start(new ProcessStartInfo
                 {
@@ -135,6 +134,7 @@ internal static class Program
                     WorkingDirectory = appDir,
                     UseShellExecute = true
                 });
+                backupDir = null;
                 throw new InvalidOperationException("新版启动后异常退出，已自动恢复旧版本。");
             }
 

@@ -119,7 +119,9 @@ namespace DornenoUpdater
                         WorkingDirectory = appDir,
                         UseShellExecute = true
                     });
-                    // The outer catch logs this and shows the message box.
+                    // The outer catch logs this and shows the message box; without a backupDir it
+                    // leaves the relaunched old version's folder alone.
+                    backupDir = null;
                     throw new InvalidOperationException("新版启动后异常退出，已自动恢复旧版本。");
                 }
 
