@@ -33,8 +33,13 @@ public sealed class XBoardClientTests : IDisposable
         Assert.Equal("邮箱或密码错误", (await Assert.ThrowsAsync<Exception>(() => _client.LoginAsync(_api, Email, "wrong"))).Message);
 
     [Fact]
-    public async Task RejectedTokenIsAnAuthFailure() =>
-        Assert.Equal("未登录或登录已过期", (await Assert.ThrowsAsync<XBoardAuthException>(() => _client.GetSubscribeAsync(_api, "Bearer expired"))).Message);
+    public async Task ExpiredTokenIsAnAuthFailure()
+    {
+        using var panel = new PanelServer(PanelSeed.Load(Path.Combine(AppContext.BaseDirectory, "seed.sample.json")), _mail, tokenLifetime: TimeSpan.Zero);
+        var api = panel.Start(0);
+        var auth = await _client.LoginAsync(api, Email, "demo-pass-123");
+        Assert.Equal("未登录或登录已过期", (await Assert.ThrowsAsync<XBoardAuthException>(() => _client.GetSubscribeAsync(api, auth))).Message);
+    }
 
     [Fact]
     public async Task UnreachablePanelIsANetworkFailure()
