@@ -22,18 +22,39 @@ public static class AccountCardText
         var expiry = Expiry(overview.ExpiredAt);
         int? daysLeft = expiry is { } at ? (int)Math.Ceiling((at - now).TotalDays) : null;
         var expiryValue = overview.ExpiredAt <= 0 ? "长期有效" : daysLeft is null ? None : daysLeft <= 0 ? "已过期" : $"剩余 {daysLeft} 天";
-        var expiryDate = overview.ExpiredAt <= 0 ? "不限期" : expiry?.LocalDateTime.ToString("yyyy-MM-dd") ?? "-";
+        var expiryDate = FormatExpire(overview.ExpiredAt);
         double? percent = overview.TotalBytes > 0 ? overview.UsedBytes * 100.0 / overview.TotalBytes : null;
         var reset = overview.ResetDay is { } days ? $"{days} 天后重置流量" : "流量不自动重置";
         var cycle = string.IsNullOrWhiteSpace(overview.PlanName) ? None : "套餐：" + overview.PlanName;
-        return new(expiryValue, expiryDate, Bytes(overview.UsedBytes), "共 " + Bytes(overview.TotalBytes), percent, reset, cycle, daysLeft <= 7, percent >= 90);
+        return new(expiryValue, expiryDate, FormatBytes(overview.UsedBytes), "共 " + FormatBytes(overview.TotalBytes), percent, reset, cycle, daysLeft <= 7, percent >= 90);
     }
     /// <summary>
     /// Zero or negative means no expiry; an epoch outside DateTimeOffset's range gives null too.
     /// </summary>
     private static DateTimeOffset? Expiry(long epoch) { if (epoch <= 0) return null; try { return DateTimeOffset.FromUnixTimeSeconds(epoch); } catch (ArgumentOutOfRangeException) { return null; } }
-    /// <summary>
-    /// Binary GB with one decimal, "0 GB" for nothing: 1610612736 becomes "1.5 GB".
-    /// </summary>
-    private static string Bytes(long bytes) => bytes <= 0 ? "0 GB" : $"{bytes / 1024.0 / 1024.0 / 1024.0:0.0} GB";
+
+    private static string FormatBytes(long bytes)
+    {
+        // Zero or negative sizes show as "0 GB". Otherwise bytes are shown in binary GB with one
+        // decimal: 1610612736 becomes "1.5 GB".
+        if (bytes <= 0) return "0 GB";
+        var gb = bytes / 1024.0 / 1024.0 / 1024.0;
+        return $"{gb:0.0} GB";
+    }
+
+    private static string FormatExpire(long epoch)
+    {
+        // A zero or negative epoch means no expiry. An epoch out of range for DateTimeOffset shows
+        // "-".
+        if (epoch <= 0) return "不限期";
+        try
+        {
+            var dt = DateTimeOffset.FromUnixTimeSeconds(epoch).LocalDateTime;
+            return dt.ToString("yyyy-MM-dd");
+        }
+        catch
+        {
+            return "-";
+        }
+    }
 }

@@ -7,14 +7,9 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using DornenoUpdater;
 using Microsoft.Win32;
 namespace ObreVan;
-
-/// <summary>
-/// The fields the updater's proxy guardian reads from proxy-backup.json, under the same names.
-/// </summary>
-internal sealed record ProxyBackup(bool HadEnable, int Enable, bool HadServer, string Server, bool HadOverride, string Override,
-    string OwnerId, int OwnerPid, long OwnerStartTicks, int CorePid, long CoreStartTicks, int ManagedPort);
 
 public sealed class CoreManager
 {
@@ -174,10 +169,14 @@ public sealed class CoreManager
     {
         using var self = Process.GetCurrentProcess();
         var owner = Guid.NewGuid().ToString("N");
-        var backup = new ProxyBackup(enable != null, Convert.ToInt32(enable ?? 0), server != null, server?.ToString() ?? "", bypass != null, bypass?.ToString() ?? "",
-            owner, self.Id, self.StartTime.ToUniversalTime().Ticks, corePid, coreStartTicks, port);
+        var backup = new ProxyGuardSnapshot
+        {
+            HadEnable = enable != null, Enable = Convert.ToInt32(enable ?? 0), HadServer = server != null, Server = server?.ToString() ?? "",
+            HadOverride = bypass != null, Override = bypass?.ToString() ?? "", OwnerId = owner, OwnerPid = self.Id,
+            OwnerStartTicks = self.StartTime.ToUniversalTime().Ticks, CorePid = corePid, CoreStartTicks = coreStartTicks, ManagedPort = port
+        };
         AppPaths.Ensure();
-        File.WriteAllText(BackupPath, JsonSerializer.Serialize(backup));
+        File.WriteAllText(BackupPath, JsonSerializer.Serialize(backup, ProxyGuardJsonContext.Default.ProxyGuardSnapshot));
         return owner;
     }
 
@@ -188,7 +187,7 @@ public sealed class CoreManager
     /// </summary>
     private void RestoreSystemProxy()
     {
-        var backup = File.Exists(BackupPath) ? JsonSerializer.Deserialize<ProxyBackup>(File.ReadAllText(BackupPath)) : null;
+        var backup = File.Exists(BackupPath) ? JsonSerializer.Deserialize(File.ReadAllText(BackupPath), ProxyGuardJsonContext.Default.ProxyGuardSnapshot) : null;
         using (var key = Registry.CurrentUser.OpenSubKey(InternetSettings, true))
         {
             if (backup != null && key != null && backup.OwnerId == _ownerId && IsSystemProxyApplied())

@@ -1771,29 +1771,4 @@ public partial class MainWindow
                 LoginStatusText.Text = status;
         }
     }
-
-    private static string FormatBytes(long bytes)
-    {
-        // Zero or negative sizes show as "0 GB". Otherwise bytes are shown in binary GB with one
-        // decimal: 1610612736 becomes "1.5 GB".
-        if (bytes <= 0) return "0 GB";
-        var gb = bytes / 1024.0 / 1024.0 / 1024.0;
-        return $"{gb:0.0} GB";
-    }
-
-    private static string FormatExpire(long epoch)
-    {
-        // A zero or negative epoch means no expiry. An epoch out of range for DateTimeOffset shows
-        // "-".
-        if (epoch <= 0) return "不限期";
-        try
-        {
-            var dt = DateTimeOffset.FromUnixTimeSeconds(epoch).LocalDateTime;
-            return dt.ToString("yyyy-MM-dd");
-        }
-        catch
-        {
-            return "-";
-        }
-    }
 }
