@@ -20,6 +20,8 @@ public sealed class QualityTelemetry
     /// handler sets UseProxy to false.
     /// </summary>
     private const string Endpoint = "https://telemetry.example/api/quality.php";
+    /// <summary>DORNENO_TELEMETRY_URL, when set, replaces the endpoint, so a run can point at a local server.</summary>
+    private readonly string _endpoint = Environment.GetEnvironmentVariable("DORNENO_TELEMETRY_URL") is { Length: > 0 } local ? local : Endpoint;
     internal const int CurrentBuild = 78;
     private static readonly object Sync = new();
     private readonly string _path;
@@ -145,7 +147,7 @@ public sealed class QualityTelemetry
         try
         {
             var json = JsonSerializer.Serialize(body);
-            using var req = new HttpRequestMessage(HttpMethod.Post, Endpoint)
+            using var req = new HttpRequestMessage(HttpMethod.Post, _endpoint)
             {
                 Content = new StringContent(json, Encoding.UTF8, "application/json")
             };

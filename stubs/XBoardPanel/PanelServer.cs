@@ -1,5 +1,6 @@
 // Stand-in for the XBoard panel: the v1 passport/user endpoints the client calls, the Clash
-// subscription link, and static files under /updates/. Accounts come from a seed; mail goes to a writer.
+// subscription link, static files under /updates/, and the quality telemetry endpoint. Accounts come from
+// a seed; mail and quality events go to a writer.
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -95,6 +96,7 @@ public sealed class PanelServer : IDisposable
                 ("POST", "/api/v1/passport/auth/forget") => Forget(Body(request)),
                 ("GET", "/api/v1/user/getSubscribe") => GetSubscribe(request.Headers["Authorization"] ?? ""),
                 ("GET", "/api/v1/client/subscribe") => Subscribe(request.QueryString["token"] ?? ""),
+                ("POST", "/api/quality.php") => Quality(request),
                 ("GET", _) when path.StartsWith("/updates/") => UpdateFile(Uri.UnescapeDataString(path["/updates/".Length..])),
                 _ => Error(404, "接口不存在")
             };
@@ -218,6 +220,12 @@ public sealed class PanelServer : IDisposable
     }
 
     /// <summary>Plain file names only, from the --updates folder.</summary>
+    private Reply Quality(HttpListenerRequest request)
+    {
+        using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
+        _mail.WriteLine("[quality] " + reader.ReadToEnd());
+        return Json(true);
+    }
     private Reply UpdateFile(string name)
     {
         var file = _updates == null || name != Path.GetFileName(name) ? null : Path.Combine(_updates, name);

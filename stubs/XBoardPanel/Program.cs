@@ -1,7 +1,7 @@
 // Stand-in for the XBoard panel, run by hand or by tests as a process:
 //   XBoardPanel [--port N] [--seed FILE] [--updates DIR] [--token-ttl SECONDS]
 // Port 0 (the default) picks a free port. The first line printed is the base URL (the client's
-// API base); the "mail" with login and reset codes follows on the console.
+// API base); the "mail" with login and reset codes and the quality events follow on the console.
 using XBoardPanel;
 
 int port = 0, ttl = 86400;

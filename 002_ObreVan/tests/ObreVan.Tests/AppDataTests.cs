@@ -1,4 +1,5 @@
 using Xunit;
+using XBoardPanel;
 using System.Text.Json;
 namespace ObreVan.Tests;
 /// <summary>These share files under AppPaths.Data, so they run one at a time.</summary>
@@ -11,14 +12,26 @@ public sealed class AppDataTests
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public void CrashMarkedWhenEnabledIsClearedAtTheNextStart(bool enabled)
+    public async Task CrashMarkedWhenEnabledIsClearedAtTheNextStart(bool enabled)
     {
-        new QualityTelemetry().SetConsent(enabled);
-        new QualityTelemetry().MarkCrash("NullReferenceException");
-        Assert.Equal(enabled, Saved("quality.json").GetProperty("PendingCrash").GetBoolean());
-        // The marker is saved cleared before the send starts; the send itself is left to fail offline.
-        _ = new QualityTelemetry().StartupAsync();
-        Assert.False(Saved("quality.json").GetProperty("PendingCrash").GetBoolean());
+        var received = new StringWriter();
+        using var panel = new PanelServer(new PanelSeed(), received);
+        Environment.SetEnvironmentVariable("DORNENO_TELEMETRY_URL", panel.Start(0) + "/api/quality.php");
+        try
+        {
+            new QualityTelemetry().SetConsent(enabled);
+            new QualityTelemetry().MarkCrash("NullReferenceException");
+            Assert.Equal(enabled, Saved("quality.json").GetProperty("PendingCrash").GetBoolean());
+            // The marker is saved cleared before the send starts.
+            var start = new QualityTelemetry().StartupAsync();
+            Assert.False(Saved("quality.json").GetProperty("PendingCrash").GetBoolean());
+            await start;
+        }
+        finally { Environment.SetEnvironmentVariable("DORNENO_TELEMETRY_URL", null); }
+        var events = received.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries)
+            .Select(line => JsonDocument.Parse(line["[quality] ".Length..]).RootElement).ToList();
+        Assert.Equal(enabled ? ["app_crash", "app_start"] : [], events.Select(e => e.GetProperty("event").GetString()));
+        if (enabled) Assert.Equal("NullReferenceException", events[0].GetProperty("reason").GetString());
     }
 
     [Theory]
