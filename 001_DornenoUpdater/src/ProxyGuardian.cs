@@ -9,16 +9,16 @@ namespace DornenoUpdater;
 
 static class ProxyGuardian
 {
-    const string InternetSettings = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
-    const string RunPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
-    const string RecoveryRunValue = "DornenoProxyRecovery";
-    const string ManagedOverride = "localhost;127.*;<local>";
+    internal const string InternetSettings = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
+    internal const string RunPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
+    internal const string RecoveryRunValue = "DornenoProxyRecovery";
+    internal const string ManagedOverride = "localhost;127.*;<local>";
     static readonly string Backup = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "Dorneno.NET", "proxy-backup.json");
 
     [DllImport("wininet.dll", SetLastError = true)]
-    static extern bool InternetSetOption(IntPtr handle, int option, IntPtr data, int size);
+    internal static extern bool InternetSetOption(IntPtr handle, int option, IntPtr data, int size);
 
     internal static int Watch(string[] args)
     {
@@ -123,9 +123,6 @@ static class ProxyGuardian
 
             using var internet = Registry.CurrentUser.OpenSubKey(InternetSettings, true)
                 ?? throw new UnauthorizedAccessException("Windows system proxy registry is inaccessible");
-            var enabled = Convert.ToInt32(internet.GetValue("ProxyEnable", 0));
-            var currentServer = internet.GetValue("ProxyServer")?.ToString() ?? "";
-
             // Core process gone while something still answers on the port: the listener belongs to
             // someone else, so the settings are left as they are and only the snapshot and Run
             // entry are dropped.
@@ -139,32 +136,8 @@ static class ProxyGuardian
                 RemoveRunEntry();
                 return 0;
             }
-            // Restore only when the registry still shows our proxy; if another app has since
-            // changed ProxyEnable or ProxyServer, its values are kept.
-            if (IsOurLiveProxy(enabled, currentServer, state.ManagedPort))
-            {
-                if (state.HadEnable) internet.SetValue("ProxyEnable", state.Enable, RegistryValueKind.DWord);
-                else internet.DeleteValue("ProxyEnable", false);
-                if (state.HadServer) internet.SetValue("ProxyServer", state.Server, RegistryValueKind.String);
-                else internet.DeleteValue("ProxyServer", false);
-                // The bypass list is put back only if it still equals the exact value this app
-                // writes, so a user or app edit survives.
-                if (string.Equals(internet.GetValue("ProxyOverride")?.ToString(),
-                        ManagedOverride, StringComparison.Ordinal))
-                {
-                    if (state.HadOverride) internet.SetValue("ProxyOverride", state.Override, RegistryValueKind.String);
-                    else internet.DeleteValue("ProxyOverride", false);
-                }
-                // Options 39 and 37 tell WinINet that settings changed and to refresh, so running
-                // programs pick up the restored values without a restart.
-                InternetSetOption(IntPtr.Zero, 39, IntPtr.Zero, 0);
-                InternetSetOption(IntPtr.Zero, 37, IntPtr.Zero, 0);
-                Log("Restored system proxy after crash/forced exit.");
-            }
-            else
-            {
-                Log("Current system proxy changed; preserving another app's settings.");
-            }
+            if (RestoreIfOurs(internet, state)) Log("Restored system proxy after crash/forced exit.");
+            else Log("Current system proxy changed; preserving another app's settings.");
             File.Delete(Backup);
             RemoveRunEntry();
             return 0;
@@ -177,6 +150,34 @@ static class ProxyGuardian
             return 7;
         }
         finally { if (acquired) transactionMutex.ReleaseMutex(); }
+    }
+
+    /// <summary>
+    /// Restores only when the registry still shows our proxy; if another app has since changed
+    /// ProxyEnable or ProxyServer, its values are kept and false is returned.
+    /// </summary>
+    internal static bool RestoreIfOurs(RegistryKey internet, ProxyGuardSnapshot state)
+    {
+        var enabled = Convert.ToInt32(internet.GetValue("ProxyEnable", 0));
+        var currentServer = internet.GetValue("ProxyServer")?.ToString() ?? "";
+        if (!IsOurLiveProxy(enabled, currentServer, state.ManagedPort)) return false;
+        if (state.HadEnable) internet.SetValue("ProxyEnable", state.Enable, RegistryValueKind.DWord);
+        else internet.DeleteValue("ProxyEnable", false);
+        if (state.HadServer) internet.SetValue("ProxyServer", state.Server, RegistryValueKind.String);
+        else internet.DeleteValue("ProxyServer", false);
+        // The bypass list is put back only if it still equals the exact value this app
+        // writes, so a user or app edit survives.
+        if (string.Equals(internet.GetValue("ProxyOverride")?.ToString(),
+                ManagedOverride, StringComparison.Ordinal))
+        {
+            if (state.HadOverride) internet.SetValue("ProxyOverride", state.Override, RegistryValueKind.String);
+            else internet.DeleteValue("ProxyOverride", false);
+        }
+        // Options 39 and 37 tell WinINet that settings changed and to refresh, so running
+        // programs pick up the restored values without a restart.
+        InternetSetOption(IntPtr.Zero, 39, IntPtr.Zero, 0);
+        InternetSetOption(IntPtr.Zero, 37, IntPtr.Zero, 0);
+        return true;
     }
 
     static ProxyGuardSnapshot? Read()
@@ -233,7 +234,7 @@ static class ProxyGuardian
         return "";
     }
 
-    static void RemoveRunEntry()
+    internal static void RemoveRunEntry()
     {
         try
         {

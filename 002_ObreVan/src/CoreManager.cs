@@ -3,7 +3,6 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -13,19 +12,12 @@ namespace ObreVan;
 
 public sealed class CoreManager
 {
-    private const string InternetSettings = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
-    private const string RunPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
-    private const string RecoveryRunValue = "DornenoProxyRecovery";
-    private const string ManagedOverride = "localhost;127.*;<local>";
     private const string DelayUrl = "https://www.gstatic.com/generate_204";
     internal static string BackupPath => Path.Combine(AppPaths.Data, "proxy-backup.json");
     private readonly HttpClient _http = new(new HttpClientHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(15) };
     private Process? _process;
     private string _controller = "", _secret = "", _ownerId = "";
     private int _mixedPort = SubscriptionService.MixedPort;
-
-    [DllImport("wininet.dll", SetLastError = true)]
-    private static extern bool InternetSetOption(IntPtr handle, int option, IntPtr data, int size);
 
     public bool IsRunning => _process is { HasExited: false };
     public bool IsConnected { get; private set; }
@@ -102,8 +94,8 @@ public sealed class CoreManager
 
     public bool IsSystemProxyApplied()
     {
-        using var key = Registry.CurrentUser.OpenSubKey(InternetSettings);
-        return Convert.ToInt32(key?.GetValue("ProxyEnable", 0)) == 1 && key?.GetValue("ProxyServer")?.ToString() == $"127.0.0.1:{_mixedPort}";
+        using var key = Registry.CurrentUser.OpenSubKey(ProxyGuardian.InternetSettings);
+        return ProxyGuardian.IsOurLiveProxy(Convert.ToInt32(key?.GetValue("ProxyEnable", 0)), key?.GetValue("ProxyServer")?.ToString() ?? "", _mixedPort);
     }
 
     /// <summary>Any failure other than the caller's cancellation counts as false.</summary>
@@ -145,16 +137,16 @@ public sealed class CoreManager
     /// </summary>
     private void ApplySystemProxy()
     {
-        using var key = Registry.CurrentUser.CreateSubKey(InternetSettings, true) ?? throw new UnauthorizedAccessException("无法打开 Windows 代理设置");
+        using var key = Registry.CurrentUser.CreateSubKey(ProxyGuardian.InternetSettings, true) ?? throw new UnauthorizedAccessException("无法打开 Windows 代理设置");
         var core = _process ?? throw new InvalidOperationException("网络组件没有运行");
         _ownerId = WriteProxyBackup(key.GetValue("ProxyEnable"), key.GetValue("ProxyServer"), key.GetValue("ProxyOverride"), core.Id, core.StartTime.ToUniversalTime().Ticks, _mixedPort);
         key.SetValue("ProxyEnable", 1, RegistryValueKind.DWord);
         key.SetValue("ProxyServer", $"127.0.0.1:{_mixedPort}", RegistryValueKind.String);
-        key.SetValue("ProxyOverride", ManagedOverride, RegistryValueKind.String);
-        InternetSetOption(IntPtr.Zero, 39, IntPtr.Zero, 0);
-        InternetSetOption(IntPtr.Zero, 37, IntPtr.Zero, 0);
+        key.SetValue("ProxyOverride", ProxyGuardian.ManagedOverride, RegistryValueKind.String);
+        ProxyGuardian.InternetSetOption(IntPtr.Zero, 39, IntPtr.Zero, 0);
+        ProxyGuardian.InternetSetOption(IntPtr.Zero, 37, IntPtr.Zero, 0);
         var updater = Path.Combine(AppPaths.Base, "DornenoUpdater.exe");
-        using (var run = Registry.CurrentUser.CreateSubKey(RunPath, true)) run.SetValue(RecoveryRunValue, $"\"{updater}\" --proxy-recover");
+        using (var run = Registry.CurrentUser.CreateSubKey(ProxyGuardian.RunPath, true)) run.SetValue(ProxyGuardian.RecoveryRunValue, $"\"{updater}\" --proxy-recover");
         using var self = Process.GetCurrentProcess();
         var watch = new ProcessStartInfo(updater) { UseShellExecute = false, CreateNoWindow = true };
         foreach (var arg in new[] { "--proxy-watch", "--owner", _ownerId, "--pid", self.Id.ToString(), "--started-ticks", self.StartTime.ToUniversalTime().Ticks.ToString() }) watch.ArgumentList.Add(arg);
@@ -181,27 +173,18 @@ public sealed class CoreManager
     }
 
     /// <summary>
-    /// Restores only while the registry still shows this app's proxy, and the bypass list only
-    /// while it is still the one written here, as the guardian does; then drops the snapshot and
-    /// the Run value.
+    /// Puts this connection's snapshot back with the guardian's own restore, which keeps another
+    /// app's later settings; then drops the snapshot and the Run value.
     /// </summary>
     private void RestoreSystemProxy()
     {
         var backup = File.Exists(BackupPath) ? JsonSerializer.Deserialize(File.ReadAllText(BackupPath), ProxyGuardJsonContext.Default.ProxyGuardSnapshot) : null;
-        using (var key = Registry.CurrentUser.OpenSubKey(InternetSettings, true))
+        if (backup?.OwnerId == _ownerId)
         {
-            if (backup != null && key != null && backup.OwnerId == _ownerId && IsSystemProxyApplied())
-            {
-                if (backup.HadEnable) key.SetValue("ProxyEnable", backup.Enable, RegistryValueKind.DWord); else key.DeleteValue("ProxyEnable", false);
-                if (backup.HadServer) key.SetValue("ProxyServer", backup.Server, RegistryValueKind.String); else key.DeleteValue("ProxyServer", false);
-                if (key.GetValue("ProxyOverride")?.ToString() == ManagedOverride)
-                { if (backup.HadOverride) key.SetValue("ProxyOverride", backup.Override, RegistryValueKind.String); else key.DeleteValue("ProxyOverride", false); }
-                InternetSetOption(IntPtr.Zero, 39, IntPtr.Zero, 0);
-                InternetSetOption(IntPtr.Zero, 37, IntPtr.Zero, 0);
-            }
+            using (var key = Registry.CurrentUser.OpenSubKey(ProxyGuardian.InternetSettings, true))
+                if (key != null) ProxyGuardian.RestoreIfOurs(key, backup);
+            File.Delete(BackupPath);
         }
-        if (backup?.OwnerId == _ownerId) File.Delete(BackupPath);
-        using var run = Registry.CurrentUser.OpenSubKey(RunPath, true);
-        run?.DeleteValue(RecoveryRunValue, false);
+        ProxyGuardian.RemoveRunEntry();
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the XBoard panel: the v1 passport/user endpoints the client calls, the Clash
-// subscription link, static files under /updates/, and the quality telemetry endpoint. Accounts come from
-// a seed; mail and quality events go to a writer.
+// subscription link, static files under /updates/, and the quality telemetry endpoint.
+// Accounts come from a seed; mail and quality events go to a writer.
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
