@@ -70,8 +70,9 @@ internal static class Program
             // The second-resolution stamp names the backup, the extraction folders and the
             // fallback zip from this run.
             var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
-            backupDir = Path.Combine(backupRoot, "backup-" + stamp);
-            CopyDirectory(appDir, backupDir);
+            var backupPath = Path.Combine(backupRoot, "backup-" + stamp);
+            CopyDirectory(appDir, backupPath);
+            backupDir = backupPath;
 
             if (string.Equals(packageType, "patch", StringComparison.OrdinalIgnoreCase))
             {
@@ -149,8 +150,8 @@ internal static class Program
         {
             WriteLog("Update failed: " + ex);
 
-            // backupDir is set before the copy starts, so an early failure may point at a partial
-            // or missing backup; the Exists check covers the missing case.
+            // backupDir is set only once the copy is complete, so a failure before that, or a
+            // failed copy, leaves appDir as it was.
             if (!string.IsNullOrWhiteSpace(appDir)
                 && !string.IsNullOrWhiteSpace(backupDir)
                 && Directory.Exists(backupDir))

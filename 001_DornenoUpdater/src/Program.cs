@@ -56,9 +56,10 @@ namespace DornenoUpdater
                 // One-second resolution; the stamp names both the backup and the work folders of
                 // this run.
                 string stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
-                backupDir = Path.Combine(backupRoot, "backup-" + stamp);
+                string backupPath = Path.Combine(backupRoot, "backup-" + stamp);
                 // Full copy of the install folder; every rollback restores from this.
-                CopyDirectory(appDir, backupDir);
+                CopyDirectory(appDir, backupPath);
+                backupDir = backupPath;
 
                 if (string.Equals(packageType, "patch", StringComparison.OrdinalIgnoreCase))
                 {
@@ -135,8 +136,8 @@ namespace DornenoUpdater
             catch (Exception ex)
             {
                 WriteLog("Update failed: " + ex);
-                // Restore only once a backup folder exists; bad arguments or a wait timeout fail
-                // before anything in appDir is touched.
+                // Restore only once the backup is complete; bad arguments, a wait timeout or a
+                // failed backup copy fail before anything in appDir is touched.
                 if (!string.IsNullOrWhiteSpace(appDir) && !string.IsNullOrWhiteSpace(backupDir) && Directory.Exists(backupDir))
                 {
                     try { RestoreBackup(appDir, backupDir); }

@@ -30,4 +30,16 @@ public class InstallErrors() : UpdaterRun(false)
 
         AssertOld();
     }
+
+    [Fact]
+    public void BackupCopyThatFailsLeavesAppAsItWas()
+    {
+        InstallOld();
+        File.CreateSymbolicLink(Path.Combine(App, "gone.lnk"), Path.Combine(Root, "gone")); // its target is gone: it cannot be copied
+
+        Assert.Equal(1, Update(Full(), "full"));
+
+        AssertOld();
+        Assert.NotNull(Read(Main));
+    }
 }
