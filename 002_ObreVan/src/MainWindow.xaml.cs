@@ -260,9 +260,15 @@ public partial class MainWindow
         g.FillPath(blue, upperFish);
         g.FillPath(blue, lowerFish);
 
-        // A clone is returned because the source bitmap is disposed when the method exits.
-        return (System.Drawing.Icon)System.Drawing.Icon.FromHandle(bitmap.GetHicon()).Clone();
+        // A clone is returned because the source bitmap is disposed when the method exits; the
+        // clone owns a copy, so the handle from GetHicon is destroyed here.
+        IntPtr hicon = bitmap.GetHicon();
+        try { return (System.Drawing.Icon)System.Drawing.Icon.FromHandle(hicon).Clone(); }
+        finally { DestroyIcon(hicon); }
     }
+
+    [DllImport("user32.dll")]
+    private static extern bool DestroyIcon(IntPtr handle);
 
     private void SetupTray()
     {
@@ -272,7 +278,7 @@ public partial class MainWindow
             // Tray menu callbacks come from WinForms, so each one is marshalled to the WPF
             // dispatcher.
             menu.Items.Add("打开 Dorneno.NET", null, (_, _) => Dispatcher.Invoke(ShowFromTray));
-            menu.Items.Add("断开连接", null, (_, _) => Dispatcher.Invoke(async () => await DisconnectAsync()));
+            menu.Items.Add("断开连接", null, (_, _) => Dispatcher.Invoke(async () => { if (!_busy) await DisconnectAsync(); }));
             menu.Items.Add("退出", null, (_, _) => Dispatcher.Invoke(Close));
             System.Drawing.Icon? trayIcon = null;
             try
@@ -529,7 +535,8 @@ public partial class MainWindow
         catch (Exception ex)
         {
             Log.Write("login: " + ex);
-            LoginStatusText.Text = ex.Message;
+            // After a successful login the main panel is up, so a failed load is shown there.
+            (MainPanel.Visibility == Visibility.Visible ? StatusText : LoginStatusText).Text = ex.Message;
         }
         finally
         {
@@ -1477,12 +1484,13 @@ public partial class MainWindow
 
     /// <summary>
     /// _updatePromptOpen stops overlapping checks, for example the startup check and a manual check
-    /// at the same time. It is cleared in finally on every path.
+    /// at the same time. It is set before the fetch and cleared in finally on every path.
     /// </summary>
     private async Task CheckForUpdatesAsync(bool manual)
     {
         if (_updatePromptOpen)
             return;
+        _updatePromptOpen = true;
         try
         {
             if (manual)
@@ -1513,7 +1521,6 @@ public partial class MainWindow
                     ["target_version"] = manifest.Version,
                     ["target_build"] = manifest.Build.ToString()
                 });
-            _updatePromptOpen = true;
             var notes = manifest.Notes.Count == 0
                 ? "本次包含稳定性与体验优化。"
                 : string.Join(Environment.NewLine,
@@ -1674,12 +1681,12 @@ public partial class MainWindow
     private void NetworkAddressChanged(object? sender, EventArgs e)
     {
         string nextNetwork = _quality.CurrentNetworkType();
-        string previousNetwork = _lastNetworkType;
+        // Events come on thread-pool threads; the swap lets only one of them see a given change.
+        string previousNetwork = System.Threading.Interlocked.Exchange(ref _lastNetworkType, nextNetwork);
         // Fires only on a real change of network type; repeated address events on the same network
         // are ignored.
         if (string.Equals(nextNetwork, previousNetwork, StringComparison.OrdinalIgnoreCase))
             return;
-        _lastNetworkType = nextNetwork;
         _quality.Fire(
             "network_change",
             network: nextNetwork,
